@@ -66,10 +66,11 @@ namespace Sellevan.Chome.TwoNDoorStation.Commissioning
                     }
 
                     probe.NetworkReachable = true;
-                    probe.ApiResponded = IsSuccess(info);
+                    // A 401 is an answer too: the API is there and refused the login.
+                    probe.ApiResponded = IsSuccess(info) || unauthorized;
                     probe.DeviceDescription = DescribeDevice(info);
 
-                    bool anyUnauthorized = false;
+                    bool anyUnauthorized = unauthorized;
 
                     var sysCaps = Get(http, "system/caps", out status, out unauthorized);
                     anyUnauthorized |= unauthorized;
