@@ -219,8 +219,9 @@ namespace Sellevan.Chome.TwoNDoorStation
                 return -1;
             }
 
+            port = port ?? "";
             int number;
-            int.TryParse(Regex.Match(port ?? "", @"\d+$").Value, out number);
+            int.TryParse(Regex.Match(port, @"\d+$").Value, out number);
             if (!port.StartsWith("input") || number < 1 || number > InputCount) return number;
 
             lock (_lock) _status.Inputs[number - 1].Closed = state;
