@@ -130,7 +130,7 @@ namespace Sellevan.Chome.TwoNDoorStation
                 try
                 {
                     var info = api.Get("system/info");
-                    lock (_lock) _status.DeviceDescription = info.Value<string>("variant") + " · fw " + info.Value<string>("swVersion");
+                    lock (_lock) _status.DeviceDescription = TroubleshooterService.DescribeDevice(new JObject { ["result"] = info });
                     foreach (var item in api.Get("switch/status")["switches"] ?? new JArray())
                         UpdateSwitch(item.Value<int>("switch"), item.Value<bool>("active"));
                     foreach (var port in api.Get("io/status")["ports"] ?? new JArray())

@@ -198,7 +198,7 @@ namespace Sellevan.Chome.TwoNDoorStation.Commissioning
 
         static bool IsSuccess(JObject json) => json != null && (json.Value<bool?>("success") ?? false);
 
-        static string DescribeDevice(JObject info)
+        internal static string DescribeDevice(JObject info)
         {
             var result = info?["result"] as JObject;
             if (result == null) return null;
