@@ -1,6 +1,6 @@
 // Stand-in for a 2N IP door station: the device's HTTPS API (the paths in ../shared/2n-api.md) on
 // 127.0.0.1 with a self-signed certificate made at start and Basic auth. It holds its own state:
-// switches 1-4, inputs 1-4, output1, relay1, calls and an event log. What happens at a real door
+// switches 1-4, inputs 1-4, output1, relay1, a SIP account, calls and an event log. What happens at a real door
 // is made to happen through the methods below or, by hand, through /sim/... (see README).
 using System;
 using System.Collections.Generic;
@@ -32,6 +32,7 @@ namespace TwoNStandIn
         public int Port { get; set; } = 8443;
         public string Username { get; set; } = "admin";
         public string Password { get; set; } = "2n";
+        public bool SipRegistered { get; set; } = true;
         public SwitchSetup Switch1 { get; set; } = new SwitchSetup();
         public SwitchSetup Switch2 { get; set; } = new SwitchSetup { Mode = "bistable" };
         public SwitchSetup Switch3 { get; set; } = new SwitchSetup { Enabled = false };
@@ -119,7 +120,7 @@ namespace TwoNStandIn
         async Task<IResult> Api(HttpContext context, string path)
         {
             var expected = "Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes(_settings.Username + ":" + _settings.Password));
-            if (context.Request.Headers.Authorization.ToString() != expected) return Results.Unauthorized();
+            if (context.Request.Headers.Authorization.ToString() != expected) return Results.Text("401 Unauthorized", "text/plain", null, 401);
 
             var query = context.Request.Query;
             try
@@ -169,6 +170,11 @@ namespace TwoNStandIn
                         var filter = query["filter"].ToString();
                         _subscriptions[id] = (filter.Length == 0 ? EventNames : filter.Split(','), _nextId - 1);
                         return new JsonObject { ["id"] = id };
+                    case "phone/status":
+                        return new JsonObject
+                        {
+                            ["accounts"] = new JsonArray(new JsonObject { ["account"] = 1, ["registered"] = _settings.SipRegistered }),
+                        };
                     case "call/status":
                         return new JsonObject
                         {

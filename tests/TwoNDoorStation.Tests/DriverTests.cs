@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Net;
 using Newtonsoft.Json.Linq;
 using NUnit.Framework;
 using TwoNStandIn;
@@ -67,6 +68,28 @@ namespace TwoNDoorStation.Tests
             var report = Connected("troubleshoot").Api("troubleshoot")["data"];
             Assert.That((bool)report["AllClear"], Is.True, (string)report["ReportText"]);
             Assert.That((string)report["ReportText"], Does.Contain("Switch 1 (monostable, 1s), Switch 2 (bistable, 5s)"));
+
+            // The panel's self-signed certificate is accepted for the panel, not for every other host.
+#pragma warning disable SYSLIB0014
+            var other = Assert.Throws<WebException>(() => WebRequest.Create("https://localhost:" + _station.Port + "/api/system/info").GetResponse());
+#pragma warning restore SYSLIB0014
+            Assert.That(other.Status, Is.Not.EqualTo(WebExceptionStatus.ProtocolError), "the 2N's 401 means the certificate was taken");
+        }
+
+        [Test]
+        public void TroubleshootWithoutARegisteredSipAccount()
+        {
+            var station = Harness.StartDoorStation(sipRegistered: false);
+            try
+            {
+                _driver = new RunningDriver("no-sip", station.Port);
+                var sip = _driver.Api("troubleshoot")["data"]["Checks"][6];
+                Assert.That((int)sip["Status"], Is.EqualTo(1), (string)sip["Detail"]);
+            }
+            finally
+            {
+                station.StopAsync().Wait();
+            }
         }
 
         [Test]

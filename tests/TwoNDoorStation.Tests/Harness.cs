@@ -36,9 +36,9 @@ namespace TwoNDoorStation.Tests
             return port;
         }
 
-        public static StandInDoorStation StartDoorStation()
+        public static StandInDoorStation StartDoorStation(bool sipRegistered = true)
         {
-            var station = new StandInDoorStation(new DoorStationSettings { Port = 0, Switch1 = { OnDurationSeconds = 1 } });
+            var station = new StandInDoorStation(new DoorStationSettings { Port = 0, SipRegistered = sipRegistered, Switch1 = { OnDurationSeconds = 1 } });
             station.StartAsync().GetAwaiter().GetResult();
             return station;
         }

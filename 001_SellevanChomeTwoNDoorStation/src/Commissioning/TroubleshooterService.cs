@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Net.Security;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Sellevan.TwoNDoorStation.Engine.Troubleshooting;
@@ -29,8 +30,9 @@ namespace Sellevan.Chome.TwoNDoorStation.Commissioning
             _authHeader = "Basic " + Convert.ToBase64String(
                 System.Text.Encoding.ASCII.GetBytes((username ?? string.Empty) + ":" + (password ?? string.Empty)));
 
-            // The panel ships a self-signed certificate, so certificate validation is relaxed.
-            ServicePointManager.ServerCertificateValidationCallback = delegate { return true; };
+            // The panel ships a self-signed certificate, so certificate validation is relaxed for the panel alone.
+            ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) =>
+                errors == SslPolicyErrors.None || IsPanel(sender as HttpWebRequest);
         }
 
         public TroubleshootReport Run()
@@ -100,9 +102,10 @@ namespace Sellevan.Chome.TwoNDoorStation.Commissioning
                     anyUnauthorized |= unauthorized;
                     probe.InputCount = CountInputs(io);
 
-                    // call/status is left out of the credentials finding.
-                    var call = Get(http, "call/status", out status, out unauthorized);
-                    probe.SipRegistered = IsSuccess(call);
+                    // phone/status is left out of the credentials finding.
+                    var phone = Get(http, "phone/status", out status, out unauthorized);
+                    var accounts = phone?["result"]?["accounts"] as JArray;
+                    probe.SipRegistered = accounts != null && accounts.Any(a => a.Value<bool?>("registered") ?? false);
 
                     probe.CredentialsAccepted = !anyUnauthorized;
                 }
@@ -170,10 +173,11 @@ namespace Sellevan.Chome.TwoNDoorStation.Commissioning
             return configs;
         }
 
-        /// <summary>Any HTTP status at all is an answer; only a failed request or unreadable body returns -1.</summary>
+        /// <summary>Any HTTP status at all is an answer; only a failed request returns -1. An unreadable body returns null.</summary>
         JObject Get(HttpClient http, string path, out int status, out bool unauthorized)
         {
             unauthorized = false;
+            status = -1;
             try
             {
                 var response = http.GetAsync(Url(path)).GetAwaiter().GetResult();
@@ -189,12 +193,18 @@ namespace Sellevan.Chome.TwoNDoorStation.Commissioning
             }
             catch (Exception)
             {
-                status = -1;
                 return null;
             }
         }
 
         string Url(string path) => "https://" + _address + "/api/" + path;
+
+        bool IsPanel(HttpWebRequest request)
+        {
+            Uri panel;
+            return request != null && Uri.TryCreate(Url(string.Empty), UriKind.Absolute, out panel)
+                   && string.Equals(request.RequestUri.Host, panel.Host, StringComparison.OrdinalIgnoreCase);
+        }
 
         static bool IsSuccess(JObject json) => json != null && (json.Value<bool?>("success") ?? false);
 

@@ -14,7 +14,7 @@ namespace Sellevan.Chome.TwoNDoorStation.Licensing
         private const string Prefix = "[2NDoorStation] ";
         private static readonly Regex TemplateToken = new Regex(@"\{[^{}]+\}", RegexOptions.Compiled);
 
-        public LogEventLevel LogLevel { get; set; }
+        public LogEventLevel LogLevel { get; set; } = LogEventLevel.Debug;
 
         public ILog ForContext(string context)
         {
@@ -28,7 +28,7 @@ namespace Sellevan.Chome.TwoNDoorStation.Licensing
 
         public bool IsEnabledForLevel(LogEventLevel level)
         {
-            return level >= LogEventLevel.Debug;
+            return level >= LogLevel;
         }
 
         public object GetUnderlyingLogger()
