@@ -6,7 +6,7 @@ namespace Sellevan.TwoNDoorStation.Engine.Troubleshooting
     using System.Text;
 
     /// <summary>
-    /// G64.11 — turns the raw <see cref="ProbeResults"/> (gathered over the 2N HTTP API, READ-ONLY) into
+    /// Turns the raw <see cref="ProbeResults"/> (gathered over the 2N HTTP API, READ-ONLY) into
     /// a plain pass/fail connection report, and names the single check things stop at.
     /// </summary>
     /// <remarks>

@@ -1,7 +1,7 @@
 namespace Sellevan.TwoNDoorStation.Engine.WhatIf
 {
     /// <summary>
-    /// G64.10 — the shipped driver's REAL event IDs. An event only drives processor logic if the
+    /// The shipped driver's REAL event IDs. An event only drives processor logic if the
     /// processor has an event handler for its exact ID; this map names those IDs
     /// (switchNActivated/Deactivated, inputNClosed/Opened, output1/relay1 Activated/Deactivated,
     /// callButtonPressed, motionDetected, noiseDetected).

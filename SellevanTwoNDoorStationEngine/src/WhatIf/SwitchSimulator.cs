@@ -3,7 +3,7 @@ namespace Sellevan.TwoNDoorStation.Engine.WhatIf
     using System;
 
     /// <summary>
-    /// G64.10 — predicts what the shipped driver does for a given switch setup (the event name +
+    /// Predicts what the shipped driver does for a given switch setup (the event name +
     /// command verb + whether the switch actuates).
     /// </summary>
     /// <remarks>
