@@ -147,8 +147,8 @@ namespace Sellevan.Chome.TwoNDoorStation.Commissioning
                         int status;
                         bool unauthorized;
                         var swCaps = Get(http, "switch/caps", out status, out unauthorized);
-                        var switches = swCaps?["result"] as JObject;
-                        var array = switches?["switches"] as JArray;
+                        var result = swCaps?["result"] as JObject;
+                        var array = result?["switches"] as JArray;
                         if (array == null) return configs;
 
                         foreach (var item in array)
@@ -221,12 +221,12 @@ namespace Sellevan.Chome.TwoNDoorStation.Commissioning
 
         static bool ReadAutomationLicensed(JObject caps)
         {
-            var options = caps?["result"] as JObject;
-            var options2 = options?["options"] as JObject;
-            if (options2 == null) return false;
+            var result = caps?["result"] as JObject;
+            var options = result?["options"] as JObject;
+            if (options == null) return false;
 
             // "licensed" alone would also match an inactive licence, so the value has to start with "active" too.
-            var value = options2.Value<string>("automation");
+            var value = options.Value<string>("automation");
             return !string.IsNullOrEmpty(value)
                    && value.IndexOf("licensed", StringComparison.OrdinalIgnoreCase) >= 0
                    && value.StartsWith("active", StringComparison.OrdinalIgnoreCase);
