@@ -127,7 +127,7 @@ namespace Sellevan.Chome.TwoNDoorStation.Commissioning
 
             try
             {
-                using (var handler = new System.Net.Http.HttpClientHandler())
+                using (var handler = new HttpClientHandler())
                 {
                     try
                     {
@@ -138,11 +138,10 @@ namespace Sellevan.Chome.TwoNDoorStation.Commissioning
                         // ServicePointManager is the fallback on this runtime.
                     }
 
-                    using (var http = new System.Net.Http.HttpClient(handler))
+                    using (var http = new HttpClient(handler))
                     {
-                        http.Timeout = System.TimeSpan.FromSeconds(4);
-                        http.DefaultRequestHeaders.Authorization =
-                            System.Net.Http.Headers.AuthenticationHeaderValue.Parse(_authHeader);
+                        http.Timeout = TimeSpan.FromSeconds(4);
+                        http.DefaultRequestHeaders.Authorization = AuthenticationHeaderValue.Parse(_authHeader);
 
                         int status;
                         bool unauthorized;
