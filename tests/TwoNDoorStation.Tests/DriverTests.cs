@@ -2,6 +2,7 @@ using System.Linq;
 using System.Net;
 using Newtonsoft.Json.Linq;
 using NUnit.Framework;
+using Sellevan.TwoNDoorStation.Engine.Troubleshooting;
 using TwoNStandIn;
 
 namespace TwoNDoorStation.Tests
@@ -83,8 +84,8 @@ namespace TwoNDoorStation.Tests
             try
             {
                 _driver = new RunningDriver("no-sip", station.Port);
-                var sip = _driver.Api("troubleshoot")["data"]["Checks"][6];
-                Assert.That((int)sip["Status"], Is.EqualTo(1), (string)sip["Detail"]);
+                var sip = _driver.Api("troubleshoot")["data"]["Checks"][(int)CheckId.Sip];
+                Assert.That(sip["Status"].ToObject<CheckStatus>(), Is.EqualTo(CheckStatus.Warn), (string)sip["Detail"]);
             }
             finally
             {
@@ -97,7 +98,8 @@ namespace TwoNDoorStation.Tests
         {
             _driver = new RunningDriver("wrong-password", _station.Port, password: "wrong");
             var checks = _driver.Api("troubleshoot")["data"]["Checks"];
-            Assert.That(checks.Select(c => (int)c["Status"]), Is.EqualTo(new[] { 0, 0, 2, 3, 3, 3, 3 }), "Pass, Pass, Fail, then Skip");
+            Assert.That(checks.Select(c => c["Status"].ToObject<CheckStatus>()), Is.EqualTo(new[]
+                { CheckStatus.Pass, CheckStatus.Pass, CheckStatus.Fail, CheckStatus.Skip, CheckStatus.Skip, CheckStatus.Skip, CheckStatus.Skip }));
         }
 
         [Test]
@@ -105,7 +107,7 @@ namespace TwoNDoorStation.Tests
         {
             _driver = new RunningDriver("nothing-listens", Harness.FreePort());
             var report = _driver.Api("troubleshoot")["data"];
-            Assert.That((int)report["Checks"][0]["Status"], Is.EqualTo(2));
+            Assert.That(report["Checks"][0]["Status"].ToObject<CheckStatus>(), Is.EqualTo(CheckStatus.Fail));
             Assert.That((int)report["FailureCount"], Is.EqualTo(1));
         }
 
